@@ -1,0 +1,6 @@
+namespace VallaTec.Core;
+
+public interface ICrawlPace
+{
+    TimeSpan BetweenPages { get; }
+}
