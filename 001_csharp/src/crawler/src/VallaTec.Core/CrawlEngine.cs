@@ -533,7 +533,7 @@ public sealed class CrawlEngine
         if (attr is not ("href" or "src" or "data-href" or "data-src" or "action"))
             return value;
 
-        if (Uri.TryCreate(value, UriKind.Absolute, out _))
+        if (Uri.TryCreate(value, UriKind.Absolute, out var given) && !given.IsFile)
             return value;
 
         if (Uri.TryCreate(new Uri(baseUrl), value, out var abs))
@@ -586,7 +586,7 @@ public sealed class CrawlEngine
                 // The relative detail URL must be resolved against the *list page*, not the
                 // detail page currently open (which may be a different URL).
                 var absHref = href;
-                if (!Uri.TryCreate(href, UriKind.Absolute, out _) && Uri.TryCreate(listBase, href, out var abs))
+                if ((!Uri.TryCreate(href, UriKind.Absolute, out var given) || given.IsFile) && Uri.TryCreate(listBase, href, out var abs))
                     absHref = abs.ToString();
 
                 try
@@ -1360,7 +1360,7 @@ public sealed class CrawlEngine
             return null;
 
         target = target.Trim();
-        if (Uri.TryCreate(target, UriKind.Absolute, out var absolute))
+        if (Uri.TryCreate(target, UriKind.Absolute, out var absolute) && !absolute.IsFile)
             return absolute.ToString();
 
         try

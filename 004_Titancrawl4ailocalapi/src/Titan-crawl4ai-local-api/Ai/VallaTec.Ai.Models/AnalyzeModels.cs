@@ -115,3 +115,39 @@ public sealed class AnalyzeResponse
     [JsonPropertyName("raw_model")]
     public string RawModel { get; set; } = string.Empty;
 }
+
+public sealed class DetailPageStrategy
+{
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; }
+
+    [JsonPropertyName("link_selector")]
+    public string? LinkSelector { get; set; }
+
+    [JsonPropertyName("fields")]
+    public List<FieldRule> Fields { get; set; } = new();
+}
+
+public sealed class LinkCandidate
+{
+    [JsonPropertyName("href")]
+    public string Href { get; set; } = string.Empty;
+
+    [JsonPropertyName("text")]
+    public string? Text { get; set; }
+
+    [JsonPropertyName("rel")]
+    public string? Rel { get; set; }
+}
+
+public sealed class PageMetadata
+{
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = string.Empty;
+
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+
+    [JsonPropertyName("final_url")]
+    public string? FinalUrl { get; set; }
+}
