@@ -136,7 +136,7 @@ public partial class App : Application
             try
             {
                 await Services.GetRequiredService<AppUpdateService>()
-                    .CheckForUpdatesAsync(userInitiated: false, cancellationToken: startupToken)
+                    .CheckForUpdatesAsync(interactive: false, cancellationToken: startupToken)
                     .ConfigureAwait(true);
                 startupToken.ThrowIfCancellationRequested();
                 await TrySilentLoginAsync(Services, startupToken).ConfigureAwait(true);
@@ -247,6 +247,6 @@ public partial class App : Application
         cancel.ThrowIfCancellationRequested();
         var appVersion = services.GetRequiredService<IConfiguration>()["App:Version"] ?? "0.0.0";
         await license.SyncLicenseAsync(appVersion, Environment.OSVersion.VersionString, httpToken).ConfigureAwait(true);
-        await vm.RefreshQuotaFromServerAsync(httpToken, silent: false).ConfigureAwait(true);
+        await vm.RefreshQuotaFromServerAsync(httpToken, force: true).ConfigureAwait(true);
     }
 }

@@ -17,10 +17,10 @@ internal static class UiSafeAsync
         Window owner,
         string logContext,
         Func<Task> work,
-        bool showMessageBoxOnError = true,
+        bool showUserMessageOnFailure = true,
         string? messageBoxCaption = null)
     {
-        _ = RunCore(owner, logContext, work, showMessageBoxOnError, messageBoxCaption);
+        _ = RunCore(owner, logContext, work, showUserMessageOnFailure, messageBoxCaption);
     }
 
     private static async Task RunCore(

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace VallaTec.App.ViewModels;
 
-public sealed class PreviewColumn : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public sealed partial class PreviewColumn : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
     public string Name { get; set; } = string.Empty;
     public string StorageKey { get; set; } = string.Empty;

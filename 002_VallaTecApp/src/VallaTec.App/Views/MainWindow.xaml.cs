@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     }
 
     private void OnMainWindowLoaded(object? sender, RoutedEventArgs e) =>
-        _ = UiSafeAsync.Run(this, nameof(OnMainWindowLoaded), OnMainWindowLoadedAsync, false, "모두의크롤러");
+        UiSafeAsync.Run(this, nameof(OnMainWindowLoaded), OnMainWindowLoadedAsync, false, "모두의크롤러");
 
     private async Task OnMainWindowLoadedAsync()
     {
@@ -229,6 +229,18 @@ public partial class MainWindow : Window
         return null;
     }
 
+    private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        for (var current = child; current != null;
+             current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current))
+        {
+            if (current is T match)
+                return match;
+        }
+
+        return null;
+    }
+
     private void OnHelpClicked(object sender, RoutedEventArgs e)
     {
         var dlg = App.Services.GetRequiredService<HelpFlyout>();
@@ -244,7 +256,7 @@ public partial class MainWindow : Window
     }
 
     private void OnAccountClicked(object sender, RoutedEventArgs e) =>
-        _ = UiSafeAsync.Run(this, nameof(OnAccountClicked), OnAccountClickedAsync, reportToUser: true);
+        UiSafeAsync.Run(this, nameof(OnAccountClicked), OnAccountClickedAsync, showUserMessageOnFailure: true);
 
     private async Task OnAccountClickedAsync()
     {

@@ -288,7 +288,7 @@ public partial class ManualBrowserWindow : Window
     }
 
     private List<(bool Detail, int Index, string Name, string? Attribute)> ListColumnSpecsOnly() =>
-        _crawlColumnSpecs.Where(c => !c.Detail).ToList();
+        _crawlColumnSpecs.Where(c => !c.OnDetail).ToList();
 
     private async Task OnNavigationCompletedAsync()
     {

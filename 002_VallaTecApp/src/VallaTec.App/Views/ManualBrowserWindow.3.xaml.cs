@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using VallaTec.App.Services;
-using VallaTec.Core.Models;
 using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;

@@ -164,7 +164,7 @@ namespace VallaTec.App.Views
                     await EnsureItemsAvailableAsync(4000, token);
                     await Task.Delay(80, token);
 
-                    var (pageRows, pageHrefs) = await GetPageRowsAsync();
+                    var (pageRows, pageHrefs) = await ListRowsOnListFrameAsync();
                     if (await LooksLikeLoginInterruptAsync(pageRows.Count, token))
                     {
                         _crawlIsPaused = true;
@@ -177,7 +177,7 @@ namespace VallaTec.App.Views
                             await Task.Delay(300, token);
                         await ReturnToListPageAfterLoginAsync(page, token);
                         await EnsureItemsAvailableAsync(12000, token);
-                        (pageRows, pageHrefs) = await GetPageRowsAsync();
+                        (pageRows, pageHrefs) = await ListRowsOnListFrameAsync();
                     }
 
                     if (pageRows.Count == 0)
@@ -566,7 +566,7 @@ namespace VallaTec.App.Views
                     break;
 
                 case "next":
-                    return await AdvancePageViaButtonClickAsync(currentPage, token);
+                    return await TryAdvanceToNextPageAsync(currentPage, token);
 
                 case "url":
                 {
@@ -618,7 +618,7 @@ namespace VallaTec.App.Views
 
                     // URL만 바꾸면 다음 페이지 목록이 아직 없을 수 있음 — 실제 넘기기 버튼으로 다시 시도
                     if (!string.IsNullOrEmpty(_nextSelector))
-                        return await AdvancePageViaButtonClickAsync(currentPage, token);
+                        return await TryAdvanceToNextPageAsync(currentPage, token);
 
                     CrawlDetailText.Text = "URL로는 다음 페이지가 열리지 않았어요. 2단계에서 페이지 번호 버튼을 가르쳐 주세요.";
                     return false;

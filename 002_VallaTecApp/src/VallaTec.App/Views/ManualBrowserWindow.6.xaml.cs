@@ -15,7 +15,7 @@ namespace VallaTec.App.Views;
 
 public partial class ManualBrowserWindow : Window
 {
-    private async Task ApplyManualAiFieldsAsync(int version, string itemSel, CrawlRules rules, List<FieldRule> fields, int aiFieldCount)
+    private async Task ApplyManualAiFieldsAsync(int version, string itemSel, AnalyzeResponse rules, List<FieldRule> fields, int aiFieldCount)
     {
         if (version != _itemPickVersion)
         {

@@ -568,7 +568,7 @@ public partial class ManualBrowserWindow : Window
                 case "itemPicked":
                     _itemPickVersion++;
                     var itemPickVersion = _itemPickVersion;
-                    _ = HandleItemPickedAsync(doc.RootElement, itemPickVersion);
+                    _ = HandleManualListPickAsync(itemPickVersion, doc.RootElement);
                     break;
                 case "columnNamePrompt":
                     {
@@ -666,8 +666,8 @@ public partial class ManualBrowserWindow : Window
                         if (string.Equals(_nextStrategy, "smart", StringComparison.Ordinal))
                         {
                             RefreshNextTeachUi(
-                                vipWarning: false,
-                                detailOverride:
+                                teachingPending: false,
+                                learnedMessage:
                                 "주소가 없는 페이지네이션이라 «페이지 묶음»을 통째로 기억했어요. "
                                 + "수집할 때 현재 페이지의 다음 번호(또는 «다음» 버튼)를 자동으로 눌러 넘깁니다.");
                             SetPaginationStatus("✓ 번호가 옮겨다녀도 다음 페이지를 알아서 찾아 넘겨요.", true);
@@ -675,8 +675,8 @@ public partial class ManualBrowserWindow : Window
                         else
                         {
                             RefreshNextTeachUi(
-                                vipWarning: false,
-                                detailOverride: "주소가 없어 «버튼 클릭» 방식으로 기억했어요. 수집할 때 이 버튼을 눌러 페이지를 넘깁니다.");
+                                teachingPending: false,
+                                learnedMessage: "주소가 없어 «버튼 클릭» 방식으로 기억했어요. 수집할 때 이 버튼을 눌러 페이지를 넘깁니다.");
                             SetPaginationStatus("잘 안 넘어가면 «다음 ›» 화살표 버튼을 가르쳐 주세요.", false);
                         }
                     }

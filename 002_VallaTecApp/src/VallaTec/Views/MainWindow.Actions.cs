@@ -43,8 +43,8 @@ public partial class ManualBrowserWindow
         if (string.IsNullOrEmpty(pageUrl) || !Uri.TryCreate(pageUrl, UriKind.Absolute, out _))
             pageUrl = await RunOnUiThreadAsync<string>(GetCurrentPageUrlAsync).ConfigureAwait(true);
 
-        var html = await RunOnUiThreadAsync<string>(GetManualListPageHtmlAsync).ConfigureAwait(true);
-        var title = await RunOnUiThreadAsync<string>(GetCurrentPageTitleAsync).ConfigureAwait(true);
+        var html = await RunOnUiThreadAsync<string>(() => TryGetCleanedPageHtmlAsync(maxChars: 400000)).ConfigureAwait(true);
+        var title = await RunOnUiThreadAsync<string>(TryGetPageTitleAsync).ConfigureAwait(true);
 
         var hint = string.Concat(
             "MANUAL MODE: The user already picked the repeating list row visually. item_container_selector MUST be exactly this CSS selector verbatim: ",
@@ -90,7 +90,7 @@ public partial class ManualBrowserWindow
             if (!result.Success || result.Response == null)
             {
                 var detail = string.IsNullOrWhiteSpace(result.Error) ? "서버에서 열 제안을 받지 못했어요." : result.Error.Trim();
-                await Dispatcher.InvokeAsync(() => ShowManualListAnalyzeError(detail)).Task.ConfigureAwait(true);
+                await Dispatcher.InvokeAsync(() => ShowManualAiFailure(version, detail)).Task.ConfigureAwait(true);
                 return;
             }
 
@@ -103,11 +103,11 @@ public partial class ManualBrowserWindow
             }
 
             var aiFieldCount = fields.Count;
-            await RunOnUiThreadAsync(() => ApplyManualListFieldsAsync(version, itemSel, rules, fields, aiFieldCount)).ConfigureAwait(true);
+            await RunOnUiThreadAsync(() => ApplyManualAiFieldsAsync(version, itemSel, rules, fields, aiFieldCount)).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
-            await Dispatcher.InvokeAsync(() => ShowManualListAnalyzeFailure(ex)).Task.ConfigureAwait(true);
+            await Dispatcher.InvokeAsync(() => ShowManualAiError(ex)).Task.ConfigureAwait(true);
         }
     }
 }

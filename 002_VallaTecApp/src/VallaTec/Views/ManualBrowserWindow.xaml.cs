@@ -74,6 +74,8 @@ public partial class ManualBrowserWindow : Window
     internal TextBlock CrawlStatusText = null!;
     internal ProgressBar CrawlProgressBar = null!;
     internal TextBlock CrawlDetailText = null!;
+    internal TextBlock CrawlAdvisoryText = null!;
+    internal TextBlock DetailLinkAdvisoryText = null!;
     internal Button UseResultsBtn = null!;
     internal Grid AiBusyOverlay = null!;
     internal TextBlock AiBusyTitle = null!;
@@ -212,6 +214,9 @@ public partial class ManualBrowserWindow : Window
         BackToListBtn = MakeButton("목록으로 돌아가기", OnBackToList);
         DetailBlock.Children.Add(TeachDetailLinkBtn);
         DetailBlock.Children.Add(DetailLinkLearnedBanner);
+        DetailLinkAdvisoryText = MakeText();
+        DetailLinkAdvisoryText.Visibility = Visibility.Collapsed;
+        DetailBlock.Children.Add(DetailLinkAdvisoryText);
         DetailBlock.Children.Add(OpenDetailBtn);
         DetailBlock.Children.Add(ManualDetailAiStatusText);
         DetailBlock.Children.Add(DetailColumnsList);
@@ -244,6 +249,8 @@ public partial class ManualBrowserWindow : Window
         Panel5.Children.Add(CrawlStatusText);
         Panel5.Children.Add(CrawlProgressBar);
         Panel5.Children.Add(CrawlDetailText);
+        CrawlAdvisoryText = MakeText();
+        Panel5.Children.Add(CrawlAdvisoryText);
         Panel5.Children.Add(UseResultsBtn);
         steps.Children.Add(Panel5);
 

@@ -184,7 +184,7 @@ public partial class AccountWindow : Window
         try
         {
             var main = App.Services.GetRequiredService<MainViewModel>();
-            await main.RefreshQuotaFromServerAsync(default, logWhenSkipped: true).ConfigureAwait(true);
+            await main.RefreshQuotaFromServerAsync(default, force: true).ConfigureAwait(true);
         }
         catch (Exception)
         {
