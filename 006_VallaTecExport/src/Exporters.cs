@@ -43,7 +43,27 @@ public static class Exporters
             var n = used[h] = used.GetValueOrDefault(h) + 1;
             return n == 1 ? h : $"{h} ({n})";
         }).ToList();
-        WriteJsonCore(path, keys, rows.Select(r => (Func<int, string?>)(i => i < r.Count ? r[i] : null)));
+        using var stream = File.Create(path);
+        using var json = new Utf8JsonWriter(stream, new JsonWriterOptions
+        {
+            Indented = true,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        });
+        json.WriteStartArray();
+        foreach (var row in rows)
+        {
+            json.WriteStartObject();
+            for (var i = 0; i < keys.Count; i++)
+            {
+                var value = i < row.Count ? row[i] : null;
+                if (value is null)
+                    json.WriteNull(keys[i]);
+                else
+                    json.WriteString(keys[i], value);
+            }
+            json.WriteEndObject();
+        }
+        json.WriteEndArray();
     }
 
     public static void WriteCsv(string path, IReadOnlyList<string> columns, IReadOnlyList<IReadOnlyDictionary<string, string>> rows) =>
@@ -57,31 +77,6 @@ public static class Exporters
 
     private static List<IReadOnlyList<string?>> ByName(IReadOnlyList<string> columns, IReadOnlyList<IReadOnlyDictionary<string, string>> rows) =>
         rows.Select(r => (IReadOnlyList<string?>)columns.Select(c => r.TryGetValue(c, out var v) ? v : null).ToList()).ToList();
-
-    private static void WriteJsonCore(string path, IReadOnlyList<string> keys, IEnumerable<Func<int, string?>> rows)
-    {
-        using var stream = File.Create(path);
-        using var json = new Utf8JsonWriter(stream, new JsonWriterOptions
-        {
-            Indented = true,
-            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
-        });
-        json.WriteStartArray();
-        foreach (var row in rows)
-        {
-            json.WriteStartObject();
-            for (var i = 0; i < keys.Count; i++)
-            {
-                var value = row(i);
-                if (value is null)
-                    json.WriteNull(keys[i]);
-                else
-                    json.WriteString(keys[i], value);
-            }
-            json.WriteEndObject();
-        }
-        json.WriteEndArray();
-    }
 
     private static void AppendCsvLine(StringBuilder sb, IEnumerable<string?> cells)
     {

@@ -45,14 +45,16 @@ public sealed class PlaywrightHost : IAsyncDisposable
         try
         {
             var browser = await EnsureBrowserAsync(headless).ConfigureAwait(false);
+            string? imported;
             lock (_contexts)
             {
                 if (_contexts.TryGetValue(host, out var existing))
                     return existing;
+                _importedStates.TryGetValue(host, out imported);
             }
 
             var options = new BrowserNewContextOptions();
-            var state = _importedStates.TryGetValue(host, out var imported) ? imported : _sessions.Load(host);
+            var state = imported ?? _sessions.Load(host);
             if (!string.IsNullOrWhiteSpace(state))
                 options.StorageState = state;
 
