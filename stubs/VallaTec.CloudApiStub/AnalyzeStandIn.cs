@@ -12,16 +12,19 @@ public static class AnalyzeStandIn
         request.AnalysisMode == "detail" ? AnalyzeDetail(request) : AnalyzeList(request);
 
     /// <summary>
-    /// The item container is the candidate with the most samples; one field per element of its first sample that
-    /// holds text, the first link's href and the first image's src, and the detail page through that link.
+    /// The item container is the first candidate (the preprocessor's best, or the row the user picked in manual mode);
+    /// its first row is found in the cleaned DOM by the candidate's selector, else parsed from its first sample.
+    /// One field per element of that row that holds text, the first link's href and the first image's src, and the
+    /// detail page through that link.
     /// </summary>
     private static AnalyzeResponse AnalyzeList(AnalyzeRequest request)
     {
-        var best = request.RepeatedNodeCandidates.OrderByDescending(c => c.SampleCount).FirstOrDefault();
-        if (best is null || best.SampleHtml.Count == 0)
+        var best = request.RepeatedNodeCandidates.FirstOrDefault();
+        var row = best is null ? null : new HtmlParser().ParseDocument(request.CleanedDom).QuerySelector(best.Selector);
+        if (best is null || row is null && best.SampleHtml.Count == 0)
             return new AnalyzeResponse { PageType = "unknown", Reason = "반복 구조 후보가 없어요 (stand-in)." };
 
-        var row = new HtmlParser().ParseFragment(best.SampleHtml[0], new HtmlParser().ParseDocument("").Body!)
+        row ??= new HtmlParser().ParseFragment(best.SampleHtml[0], new HtmlParser().ParseDocument("").Body!)
             .OfType<IElement>().FirstOrDefault();
         var fields = new List<FieldRule>();
         if (row is not null)

@@ -17,6 +17,14 @@ public class AnalysisTests
         "<div class='card'><a class='title' href='/d/4'>넷째 상품</a><span class='price'>4,000원</span><img src='/i/4.png'></div>" +
         "</div></body></html>";
 
+    private const string TableListHtml =
+        "<html><head><title>책 목록</title></head><body><table class='books'>" +
+        "<tr class='book-row'><td class='t'><a href='../detail/b1.html'>책 제목 1</a></td><td class='author'>저자 1</td><td class='price'>1,500원</td><td><img src='../img/b1.png'></td></tr>" +
+        "<tr class='book-row'><td class='t'><a href='../detail/b2.html'>책 제목 2</a></td><td class='author'>저자 2</td><td class='price'>2,500원</td><td><img src='../img/b2.png'></td></tr>" +
+        "<tr class='book-row'><td class='t'><a href='../detail/b3.html'>책 제목 3</a></td><td class='author'>저자 3</td><td class='price'>3,500원</td><td><img src='../img/b3.png'></td></tr>" +
+        "<tr class='book-row'><td class='t'><a href='../detail/b4.html'>책 제목 4</a></td><td class='author'>저자 4</td><td class='price'>4,500원</td><td><img src='../img/b4.png'></td></tr>" +
+        "</table></body></html>";
+
     private static async Task<LicenseClient> LoggedInAsync(StubServer stub)
     {
         var license = new LicenseClient(stub.Url);
@@ -27,7 +35,7 @@ public class AnalysisTests
     [Fact]
     public async Task Analysis_snapshot_to_api_to_validation_on_the_live_page()
     {
-        using var site = new TestSite().Page("/list", ListHtml);
+        using var site = new TestSite().Page("/list", TableListHtml);
         await using var stub = await StubServer.StartAsync();
         using var license = await LoggedInAsync(stub);
         using var api = new AnalyzeApiClient(stub.Url, () => license.AccessToken);
