@@ -61,7 +61,7 @@ public sealed class AppUpdateService(IConfiguration config, ILogger<AppUpdateSer
                     progressWindow = UpdateProgressWindow.ShowForDownload(owner, targetVersion);
                 }).ConfigureAwait(true);
                 cancellationToken.ThrowIfCancellationRequested();
-                await manager.DownloadUpdatesAsync(update).ConfigureAwait(false);
+                await manager.DownloadUpdatesAsync(update).ConfigureAwait(true);
                 cancellationToken.ThrowIfCancellationRequested();
             }
             finally
