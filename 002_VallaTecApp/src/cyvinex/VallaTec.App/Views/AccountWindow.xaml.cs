@@ -146,7 +146,9 @@ public partial class AccountWindow : Window
         }
         finally
         {
-            Refresh();
+            // 비로그인 Refresh()는 상태줄을 비우므로, 실패 안내가 남도록 버튼만 다시 켜요.
+            if (_license.IsLoggedIn) Refresh();
+            else LoginBtn.IsEnabled = true;
         }
     }
 
