@@ -2127,7 +2127,8 @@ public sealed partial class MainViewModel : ObservableObject
             return normalized;
         }).ToList();
 
-        var signature = $"{Url}|{serverColumns.Count}|{normalizedRows.Count}|{string.Join("\u001F", serverColumns)}";
+        var signature = $"{Url}|{serverColumns.Count}|{normalizedRows.Count}|{string.Join("\u001F", serverColumns)}|"
+            + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(normalizedRows)));
         if (signature == _lastServerSaveSignature) return;
         if (!_license.CloudSaveAllowed)
         {
