@@ -5,7 +5,7 @@ namespace VallaTec.Session;
 
 /// <summary>
 /// 사이트별 세션을 DPAPI(CurrentUser)로 암호화해 저장/로드하는 스토어.
-/// 위치: %LOCALAPPDATA%\ModuCrawl\sessions\{sha256(host)}.bin
+/// 위치: %LOCALAPPDATA%\VallaTec\sessions\{sha256(host)}.bin
 /// </summary>
 public sealed class SessionStore
 {
