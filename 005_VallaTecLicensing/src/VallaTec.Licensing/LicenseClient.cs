@@ -325,7 +325,6 @@ public sealed class LicenseClient : IDisposable
             var body = JsonSerializer.SerializeToUtf8Bytes(new { event_type = eventType, payload });
             using var req = BuildRequest(HttpMethod.Post, "/v1/usage/event", body);
             using var resp = await _http.SendAsync(req, cancellationToken).ConfigureAwait(false);
-            _ = resp.IsSuccessStatusCode;
         }
         catch
         {
