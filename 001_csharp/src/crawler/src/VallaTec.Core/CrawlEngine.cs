@@ -26,7 +26,7 @@ public sealed class CrawlEngine
     /// </summary>
     private readonly ICrawlPace? _pace;
 
-    private TimeSpan PageGap => _pace?.BetweenPages ?? TimeSpan.FromSeconds(1);
+    private TimeSpan PageGap => _pace?.BetweenPages ?? TimeSpan.FromSeconds(CrawlPaceDefaults.DefaultPageDelaySeconds);
 
     public CrawlEngine(ILogger? log = null, ICrawlPace? pace = null)
     {
@@ -58,7 +58,7 @@ public sealed class CrawlEngine
 
     /// <param name="loginWallCheck">
     /// Optional probe run on the crawl page right after the first navigation and after each page turn
-    /// (e.g. <c>AuthDetector.IsLoginWallAsync</c>). When it returns true the run aborts with
+    /// (e.g. <c>SiteLoginChecker.PageLooksLikeLoginAsync</c>). When it returns true the run aborts with
     /// <see cref="SiteLoginRequiredException"/>.
     /// </param>
     public async Task<List<Dictionary<string, string?>>> RunAsync(
@@ -161,7 +161,7 @@ public sealed class CrawlEngine
 
                 // A page whose status came back 4xx/5xx is a block (often a transient Cloudflare/WAF
                 // challenge): back off briefly, reload once, and if it is still blocked end the run with
-                // what we have instead of logging an empty/error page as silent failure (pillar ③b).
+                // what we have instead of logging an empty/error page as silent failure.
                 if (lastMainStatus >= 400)
                 {
                     var blocked = lastMainStatus;
@@ -266,7 +266,7 @@ public sealed class CrawlEngine
                     if (frameUrl is not null)
                     {
                         // Items live in an internal frame: stop (never wander into further pages) and tell
-                        // the user instead of walking pillar ④ indefinitely with empty pages.
+                        // the user instead of paginating indefinitely with empty pages.
                         progress?.Report(new Progress(
                             Stage: "done", Page: pageNum, RowsAccumulated: rows.Count, Message: "items are inside an iframe",
                             RowsSnapshot: rows, DetailFailures: detailFailures,
@@ -675,7 +675,7 @@ public sealed class CrawlEngine
         {
             try
             {
-                await detailPage.WaitForSelectorAsync(firstSel!, new PageWaitForSelectorOptions
+                await detailPage.WaitForSelectorAsync(firstSel, new PageWaitForSelectorOptions
                 {
                     State = WaitForSelectorState.Attached,
                     Timeout = 8000,
@@ -1111,9 +1111,8 @@ public sealed class CrawlEngine
                 var pause = s.ScrollPauseMs ?? 1200;
                 await Task.Delay(pause);
                 var after = await page.EvaluateAsync<int>("document.body.scrollHeight");
-                var afterWait = itemSel;
-                await WaitDomStableAsync(page, afterWait);
-                var afterFpIs = await GetListFingerprintCompositeAsync(page, afterWait);
+                await WaitDomStableAsync(page, itemSel);
+                var afterFp = await GetListFingerprintCompositeAsync(page, itemSel);
                 var countAfter = countBefore;
                 if (!string.IsNullOrEmpty(itemSel))
                 {
@@ -1127,7 +1126,7 @@ public sealed class CrawlEngine
                 }
 
                 if (countAfter > countBefore
-                    || NavigationLooksSuccessful(beforeUrl, page.Url, beforeFp, afterFpIs))
+                    || NavigationLooksSuccessful(beforeUrl, page.Url, beforeFp, afterFp))
                     return true;
 
                 if (after <= before)
@@ -1168,11 +1167,11 @@ public sealed class CrawlEngine
     /// </summary>
     private static async Task<bool> TryFallbackPaginationAsync(IPage page, PaginationStrategy s, AnalyzeResponse rules, ILogger log)
     {
-        var u0 = page.Url;
+        var beforeUrl = page.Url;
         var itemSel = rules.ItemContainerSelector;
-        var fp0 = await GetListFingerprintCompositeAsync(page, itemSel);
+        var beforeFp = await GetListFingerprintCompositeAsync(page, itemSel);
 
-        // P2a — ordinary `<a rel="next">` / `link[rel=next]` list controls.
+        // Ordinary `<a rel="next">` / `link[rel=next]` list controls.
         foreach (var sel in new[]
                  {
                      "a[rel='next'], link[rel='next']",
@@ -1182,13 +1181,13 @@ public sealed class CrawlEngine
             if (!await TryClickSelectorWhenEnabledAsync(page, sel))
                 continue;
             if (await ConfirmClickPaginationAsync(
-                    page, u0, fp0, itemSel, log))
+                    page, beforeUrl, beforeFp, itemSel, log))
                 return true;
         }
 
-        // P2b — URL-first: match a standard query page/offset (page, p, pageindex, offset, …)
+        // URL-first: match a standard query page/offset (page, p, pageindex, offset, …)
         // and move next one step.
-        if (TryIncrementPageQuery(u0, out var pageUrl))
+        if (TryIncrementPageQuery(beforeUrl, out var pageUrl))
         {
             try
             {
@@ -1202,7 +1201,7 @@ public sealed class CrawlEngine
                     await WaitDomStableAsync(page, itemSel);
                     var f = await GetListFingerprintCompositeAsync(
                         page, itemSel);
-                    if (NavigationLooksSuccessful(u0, page.Url, fp0, f))
+                    if (NavigationLooksSuccessful(beforeUrl, page.Url, beforeFp, f))
                         return true;
 
                     // One extra dwell matches plain SPAs that swap rows without a document bump.
@@ -1210,7 +1209,7 @@ public sealed class CrawlEngine
                     await WaitDomStableAsync(page, itemSel);
                     var f2 = await GetListFingerprintCompositeAsync(
                         page, itemSel);
-                    return NavigationLooksSuccessful(u0, page.Url, fp0, f2);
+                    return NavigationLooksSuccessful(beforeUrl, page.Url, beforeFp, f2);
                 }
 
                 if (await Settle())
@@ -1221,7 +1220,7 @@ public sealed class CrawlEngine
             }
         }
 
-        // P2c — site pagers obvious to a human reviewing the list (text-labeled next).
+        // Site pagers obvious to a human reviewing the list (text-labeled next).
         foreach (var sel in new[]
                  {
                      ".pagination a.next",
@@ -1235,7 +1234,7 @@ public sealed class CrawlEngine
             if (!await TryClickSelectorWhenEnabledAsync(page, sel))
                 continue;
             if (await ConfirmClickPaginationAsync(
-                    page, u0, fp0, itemSel, log))
+                    page, beforeUrl, beforeFp, itemSel, log))
                 return true;
         }
 
@@ -1275,7 +1274,7 @@ public sealed class CrawlEngine
                         await link.ScrollIntoViewIfNeededAsync(new LocatorScrollIntoViewIfNeededOptions { Timeout = 4000 });
                         await link.ClickAsync(new LocatorClickOptions { Timeout = 5000 });
                         if (await ConfirmClickPaginationAsync(
-                                page, u0, fp0, itemSel, log))
+                                page, beforeUrl, beforeFp, itemSel, log))
                             return true;
                     }
                     catch (PlaywrightException)
@@ -1285,14 +1284,14 @@ public sealed class CrawlEngine
             }
         }
 
-        // P2d — infinite scroll: no explicit next link; bump the list with a bounded bottom scroll, then
+        // Infinite scroll: no explicit next link; bump the list with a bounded bottom scroll, then
         // a short DOM settle, then compare row cardinality and the list fingerprint.
-        var c0 = 0;
+        var countBefore = 0;
         if (!string.IsNullOrEmpty(itemSel))
         {
             try
             {
-                c0 = await page.Locator(itemSel).CountAsync();
+                countBefore = await page.Locator(itemSel).CountAsync();
             }
             catch (PlaywrightException)
             {
@@ -1302,23 +1301,23 @@ public sealed class CrawlEngine
         await ScrollListToBottomAsync(page, itemSel);
         await Task.Delay(s.ScrollPauseMs ?? 1200);
         await WaitDomStableAsync(page, itemSel);
-        var c1 = c0;
+        var countAfter = countBefore;
         if (!string.IsNullOrEmpty(itemSel))
         {
             try
             {
-                c1 = await page.Locator(itemSel).CountAsync();
+                countAfter = await page.Locator(itemSel).CountAsync();
             }
             catch (PlaywrightException)
             {
             }
         }
 
-        if (c1 > c0)
+        if (countAfter > countBefore)
             return true;
 
         var fpAfter = await GetListFingerprintCompositeAsync(page, itemSel);
-        return NavigationLooksSuccessful(u0, page.Url, fp0, fpAfter);
+        return NavigationLooksSuccessful(beforeUrl, page.Url, beforeFp, fpAfter);
     }
 
     private static async Task ScrollListToBottomAsync(IPage page, string? itemContainerSelector)
