@@ -38,10 +38,10 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>When true, do not auto-open detail analysis (e.g. loading a saved project).</summary>
     private bool _suppressScopeDetailAnalyze;
 
-    [ObservablePropertyAttribute] private string _url = string.Empty;
-    [ObservablePropertyAttribute] private string _extractHint = string.Empty;
-    [ObservablePropertyAttribute] private bool _needsLogin;
-    [ObservablePropertyAttribute] private bool _saveSession;
+    [ObservableProperty] private string _url = string.Empty;
+    [ObservableProperty] private string _extractHint = string.Empty;
+    [ObservableProperty] private bool _needsLogin;
+    [ObservableProperty] private bool _saveSession;
 
     partial void OnNeedsLoginChanged(bool value)
     {
@@ -77,9 +77,9 @@ public sealed partial class MainViewModel : ObservableObject
     public int ResultsStepBadgeNumber => !IsManualMode || Step < 4 ? 4 : 2;
 
     public bool ShowAutoModePlanCards => IsResultStageVisible && ShowPlanAndScopeCards;
-    [ObservablePropertyAttribute] private bool _oneShot;
-    [ObservablePropertyAttribute] private bool _awaitingSiteLogin;
-    [ObservablePropertyAttribute] [NotifyPropertyChangedFor(nameof(IsIdle), nameof(IsAnalyzing), nameof(IsResultStageVisible), nameof(IsCrawling), nameof(IsStep1Working))] private int _step;
+    [ObservableProperty] private bool _oneShot;
+    [ObservableProperty] private bool _awaitingSiteLogin;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsIdle), nameof(IsAnalyzing), nameof(IsResultStageVisible), nameof(IsCrawling), nameof(IsStep1Working))] private int _step;
     public bool IsIdle => Step == 0;
     public bool IsAnalyzing => Step == 1;
     public bool IsStep1Working => Step == 1 && IsBusy;
@@ -89,36 +89,36 @@ public sealed partial class MainViewModel : ObservableObject
     public string AppVersionLabel { get; }
     /// <summary>Long-running exports and uploads; cancelled when the app is closing.</summary>
     public CancellationToken ShutdownCooperationToken => _shutdownCoopCts.Token;
-    [ObservablePropertyAttribute] private bool _hasError;
-    [ObservablePropertyAttribute] [NotifyPropertyChangedFor(nameof(IsStep1Working))] private bool _isBusy;
-    [ObservablePropertyAttribute] private bool _isLoggedIn;
-    [ObservablePropertyAttribute] private bool _hasPreview;
-    [ObservablePropertyAttribute] private bool _detailAvailable;
-    [ObservablePropertyAttribute] private double _confidence;
-    [ObservablePropertyAttribute] private int _maxPages = 20;
-    [ObservablePropertyAttribute] [NotifyPropertyChangedFor(nameof(PageDelayHint))] private double _pageDelaySeconds = 1.0;
-    [ObservablePropertyAttribute] private int _previewRowCount;
-    [ObservablePropertyAttribute] private int _foundItemCount;
-    [ObservablePropertyAttribute] private bool _isDetailAnalyzing;
-    [ObservablePropertyAttribute] private bool _detailAnalyzed;
-    [ObservablePropertyAttribute] private int _progressPage;
-    [ObservablePropertyAttribute] private int _progressRows;
+    [ObservableProperty] private bool _hasError;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsStep1Working))] private bool _isBusy;
+    [ObservableProperty] private bool _isLoggedIn;
+    [ObservableProperty] private bool _hasPreview;
+    [ObservableProperty] private bool _detailAvailable;
+    [ObservableProperty] private double _confidence;
+    [ObservableProperty] private int _maxPages = 20;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(PageDelayHint))] private double _pageDelaySeconds = CrawlPaceSettings.DefaultPageDelaySeconds;
+    [ObservableProperty] private int _previewRowCount;
+    [ObservableProperty] private int _foundItemCount;
+    [ObservableProperty] private bool _isDetailAnalyzing;
+    [ObservableProperty] private bool _detailAnalyzed;
+    [ObservableProperty] private int _progressPage;
+    [ObservableProperty] private int _progressRows;
 
-    [ObservablePropertyAttribute] private string _quotaHint = "";
+    [ObservableProperty] private string _quotaHint = "";
 
-    [ObservablePropertyAttribute] private string _scopeMode = "list";
-    [ObservablePropertyAttribute] [NotifyPropertyChangedFor(nameof(IsAutoMode), nameof(IsManualMode))] private string _mode = "auto";
+    [ObservableProperty] private string _scopeMode = "list";
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(IsAutoMode), nameof(IsManualMode))] private string _mode = "auto";
     public string SessionLimitationHint { get; } = "저장된 로그인 세션은 사이트·보안 설정에 따라 만료될 수 있어요. CAPTCHA·2FA·OAuth는 브라우저 창에서 직접 처리해야 합니다.";
-    [ObservablePropertyAttribute] private string _stage = "준비됨";
-    [ObservablePropertyAttribute] private string _statusMessage = string.Empty;
-    [ObservablePropertyAttribute] private string _errorMessage = string.Empty;
-    [ObservablePropertyAttribute] private string _accountLabel = "로그인 필요";
-    [ObservablePropertyAttribute] private string _pageTypeLabel = string.Empty;
-    [ObservablePropertyAttribute] private string _paginationFriendly = string.Empty;
-    [ObservablePropertyAttribute] private string _detailFriendly = string.Empty;
-    [ObservablePropertyAttribute] private string _analyzeReason = string.Empty;
-    [ObservablePropertyAttribute] private string _crawlPlanHint = string.Empty;
-    [ObservablePropertyAttribute] private string _detailAnalysisStatus = string.Empty;
+    [ObservableProperty] private string _stage = "준비됨";
+    [ObservableProperty] private string _statusMessage = string.Empty;
+    [ObservableProperty] private string _errorMessage = string.Empty;
+    [ObservableProperty] private string _accountLabel = "로그인 필요";
+    [ObservableProperty] private string _pageTypeLabel = string.Empty;
+    [ObservableProperty] private string _paginationFriendly = string.Empty;
+    [ObservableProperty] private string _detailFriendly = string.Empty;
+    [ObservableProperty] private string _analyzeReason = string.Empty;
+    [ObservableProperty] private string _crawlPlanHint = string.Empty;
+    [ObservableProperty] private string _detailAnalysisStatus = string.Empty;
     public ObservableCollection<PreviewColumn> Columns { get; } = new();
     public ObservableCollection<PreviewRow> Preview { get; } = new();
     public ObservableCollection<PreviewRow> FullResults { get; } = new();

@@ -222,7 +222,7 @@ public partial class ManualBrowserWindow : Window
 
     private void InitStepDots()
     {
-        StepDots_Items.Clear();
+        StepDotItems.Clear();
         var items = _hasLoginGate
             ? new List<(string Number, string Label)>
             {
@@ -235,7 +235,7 @@ public partial class ManualBrowserWindow : Window
 
         foreach (var (number, label) in items)
         {
-            StepDots_Items.Add(new StepDot { Number = number, Label = label });
+            StepDotItems.Add(new StepDot { Number = number, Label = label });
         }
 
         ApplyDotColors();
@@ -246,9 +246,9 @@ public partial class ManualBrowserWindow : Window
     private void ApplyDotColors()
     {
         int active = ActiveDotIndex;
-        for (int i = 0; i < StepDots_Items.Count; i++)
+        for (int i = 0; i < StepDotItems.Count; i++)
         {
-            var dot = StepDots_Items[i];
+            var dot = StepDotItems[i];
             if (i < active)
             {
                 dot.DotBg = (MediaBrush)FindResource("Brush.Primary");
@@ -272,11 +272,11 @@ public partial class ManualBrowserWindow : Window
             }
         }
 
-        var copy = StepDots_Items.ToList();
-        StepDots_Items.Clear();
+        var copy = StepDotItems.ToList();
+        StepDotItems.Clear();
         foreach (var item in copy)
         {
-            StepDots_Items.Add(item);
+            StepDotItems.Add(item);
         }
     }
 

@@ -25,7 +25,7 @@ public partial class ManualBrowserWindow : Window
 {
     public ObservableCollection<ColumnRow> ColumnRows { get; } = [];
     public ObservableCollection<ColumnRow> DetailColumnRows { get; } = [];
-    public ObservableCollection<StepDot> StepDots_Items { get; } = [];
+    public ObservableCollection<StepDot> StepDotItems { get; } = [];
     readonly string _initialUrl;
     readonly AnalyzeApiClient? _analyzeApi;
     string _pickerScript = "";
@@ -136,7 +136,7 @@ public partial class ManualBrowserWindow : Window
 
         ColumnsList.ItemsSource = ColumnRows;
         DetailColumnsList.ItemsSource = DetailColumnRows;
-        StepDots.ItemsSource = StepDots_Items;
+        StepDots.ItemsSource = StepDotItems;
         SuggestedColumnsList.ItemsSource = ColumnRows;
 
         InitStepDots();
@@ -148,7 +148,7 @@ public partial class ManualBrowserWindow : Window
         }
 
         MaxPagesInput.Text = suggestedMax.ToString();
-        var pageDelaySec = _crawlPace?.PageDelaySeconds ?? 1.0;
+        var pageDelaySec = _crawlPace?.PageDelaySeconds ?? CrawlPaceSettings.DefaultPageDelaySeconds;
         PageDelayInput.Text = pageDelaySec.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         UpdatePageDelayHintText(pageDelaySec);
         _pageDelayUiReady = true;
