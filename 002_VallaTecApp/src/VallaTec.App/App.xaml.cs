@@ -48,7 +48,7 @@ public partial class App : Application
         // 크롤 페이스를 DI로 등록해 설정 UI와 엔진 인스턴스가 동일하게 읽고 쓰도록 한다.
         collection.AddSingleton<CrawlPaceSettings>();
         collection.AddSingleton<ICrawlPace>(sp => sp.GetRequiredService<CrawlPaceSettings>());
-        collection.AddSingleton(sp => new CrawlEngine(sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<CrawlEngine>>(), sp.GetRequiredService<ICrawlPace>()));
+        collection.AddSingleton(sp => new CrawlEngine(sp.GetRequiredService<ILogger<CrawlEngine>>(), sp.GetRequiredService<ICrawlPace>()));
         collection.AddSingleton(_ => new LicenseClient(apiBase));
         collection.AddSingleton(sp => new AnalyzeApiClient(apiBase, () => sp.GetRequiredService<LicenseClient>().AccessToken));
         collection.AddSingleton<UserMessages>();
@@ -93,7 +93,7 @@ public partial class App : Application
                     Directory.CreateDirectory(flagDirectory);
                     File.WriteAllText(Path.Combine(flagDirectory, "onboarded.flag"), DateTime.UtcNow.ToString("O"));
                 }
-                catch (Exception ex)
+                catch
                 {
                     // 온보딩 플래그 저장 실패는 앱 흐름에 치명적이지 않으므로 무시한다.
                 }
@@ -120,7 +120,7 @@ public partial class App : Application
             }
             _ = dispatcher.InvokeAsync(() =>
             {
-                try { Services.GetRequiredService<MainViewModel>().NotifyLicenseProblem(message); } catch (Exception ex) { } // 핸들러 교체·종료 경합 시 무시
+                try { Services.GetRequiredService<MainViewModel>().NotifyLicenseProblem(message); } catch { } // 핸들러 교체·종료 경합 시 무시
             });
         };
         heartbeat.Start();
@@ -145,7 +145,7 @@ public partial class App : Application
             {
                 // 앱 종료 중
             }
-            catch (Exception ex)
+            catch
             {
                 // 첫 화면 이후 부가 기능이라 실패해도 앱 사용을 막지 않는다.
             }
@@ -160,16 +160,16 @@ public partial class App : Application
         {
             if (Services != null)
             {
-                try { _startupWorkCts?.Cancel(); } catch (Exception ex) { } // 이미 Dispose된 핸들러 정리 등 종료 시 무시
-                try { _startupWorkCts?.Dispose(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { _startupWorkCts?.Cancel(); } catch { } // 이미 Dispose된 핸들러 정리 등 종료 시 무시
+                try { _startupWorkCts?.Dispose(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
                 _startupWorkCts = null;
-                try { Services.GetRequiredService<ScheduleService>().Stop(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
-                try { Services.GetRequiredService<HeartbeatService>().Stop(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<ScheduleService>().Stop(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<HeartbeatService>().Stop(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
                 // 하트비트 등 UI Dispatcher로 큐된 핸들러가 폐기 후 실행되지 않도록 취소한다.
-                try { Services.GetRequiredService<MainViewModel>().PrepareApplicationShutdown(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
-                try { Services.GetRequiredService<PlaywrightHost>().DisposeAsync().AsTask().GetAwaiter().GetResult(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
-                try { Services.GetRequiredService<AnalyzeApiClient>().Dispose(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
-                try { Services.GetRequiredService<LicenseClient>().Dispose(); } catch (Exception ex) { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<MainViewModel>().PrepareApplicationShutdown(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<PlaywrightHost>().DisposeAsync().AsTask().GetAwaiter().GetResult(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<AnalyzeApiClient>().Dispose(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
+                try { Services.GetRequiredService<LicenseClient>().Dispose(); } catch { } // 이미 해제된 핸들러 정리 등 종료 시 무시
             }
         }
         finally
