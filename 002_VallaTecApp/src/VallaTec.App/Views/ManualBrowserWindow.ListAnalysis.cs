@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace VallaTec.App.Views;
 
-/// <summary>The AI busy overlay and status lines of the list-pick analysis (MainWindow.Actions.cs).</summary>
+/// <summary>The AI busy overlay and status lines of the list-pick analysis (ManualBrowserWindow.ListPick.cs).</summary>
 public partial class ManualBrowserWindow
 {
     private Task<string> GetCurrentPageUrlAsync() =>
