@@ -112,7 +112,7 @@ public partial class AccountWindow : Window
     private void OnLoginClicked(object sender, RoutedEventArgs e) =>
         UiSafeAsync.Run(this, nameof(OnLoginClicked), OnLoginClickedAsync, false, "계정");
 
-    private async System.Threading.Tasks.Task OnLoginClickedAsync()
+    private async Task OnLoginClickedAsync()
     {
         var email = EmailBox.Text.Trim();
         var password = PasswordBox.Password;
@@ -155,7 +155,7 @@ public partial class AccountWindow : Window
     /// <summary>
     /// 토큰 교환 후: 선택적 동기화·쿼터 새로고침이 실패해도 로그인 상태는 유지. 상태 문구만 교체해 UX를 부드럽게.
     /// </summary>
-    private async System.Threading.Tasks.Task SyncAndRefreshUiInBackgroundAsync()
+    private async Task SyncAndRefreshUiInBackgroundAsync()
     {
         if (!_license.IsLoggedIn) return;
 

@@ -126,9 +126,9 @@ public partial class ManualBrowserWindow : Window
         _playwrightHost = playwrightHost;
         _preprocessor = preprocessor ?? new DomPreprocessor();
         _extractionGoal = string.IsNullOrWhiteSpace(extractionGoal) ? null : extractionGoal.Trim();
-        if (_extractionGoal?.Length > 300)
+        if (_extractionGoal?.Length > ExtractionGoalSanitizer.MaxChars)
         {
-            _extractionGoal = _extractionGoal[..300];
+            _extractionGoal = _extractionGoal[..ExtractionGoalSanitizer.MaxChars];
         }
 
         _listPageUrl = url;
