@@ -58,6 +58,10 @@ public class AnalysisTests
         Assert.True(validation.ItemContainerOk);
         Assert.Equal(4, validation.RowCount);
         Assert.True(validation.MajorityFieldsHit);
+
+        // Half of the fields is no majority.
+        rules.Fields = [new FieldRule { Name = "저자", Selector = "td.author" }, new FieldRule { Name = "없음", Selector = "b.none" }];
+        Assert.False((await new SelectorValidator().ValidateAsync(page, rules)).MajorityFieldsHit);
     }
 
     [Fact]

@@ -71,6 +71,22 @@ public class CrawlEngineTests
     }
 
     [Fact]
+    public async Task Crawl_fallback_moves_an_offset_query_on_by_the_rows_of_a_page()
+    {
+        using var site = new TestSite()
+            .Page("/list?offset=0", ListPage(1, null))
+            .Page("/list?offset=3", ListPage(4, null));
+        await using var host = new PlaywrightHost(new SessionStore());
+        var ctx = await host.GetOrCreateContextAsync("127.0.0.1", headless: true);
+
+        var rows = await new CrawlEngine(pace: new NoPace()).RunAsync(
+            ctx, Rules(), site.Url("/list?offset=0"), 2, false, new Collect<CrawlEngine.Progress>(), CancellationToken.None);
+
+        Assert.Equal(6, rows.Count);
+        Assert.Equal("상품 6", rows[5]["__c0"]);
+    }
+
+    [Fact]
     public async Task Crawl_reports_blocked_when_start_page_answers_403()
     {
         using var site = new TestSite().Page("/list", "<html><body>forbidden</body></html>", status: 403);

@@ -616,7 +616,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 rules.ItemContainerSelector = fallback.Selector;
                 validation = new SelectorValidator.ValidationResult(
-                    fallback.RowCount, true, fallback.FieldHits >= rules.Fields.Count / 2);
+                    fallback.RowCount, true, fallback.FieldHits > rules.Fields.Count / 2);
                 StatusMessage = $"AI가 제안한 선택자로는 행을 못 찾아서 페이지에서 직접 추정한 선택자({fallback.Selector})로 대체했어요.";
             }
             else

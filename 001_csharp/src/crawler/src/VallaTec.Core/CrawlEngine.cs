@@ -1170,6 +1170,15 @@ public sealed class CrawlEngine
         var beforeUrl = page.Url;
         var itemSel = rules.ItemContainerSelector;
         var beforeFp = await GetListFingerprintCompositeAsync(page, itemSel);
+        var rowsBefore = 0;
+        try
+        {
+            if (!string.IsNullOrEmpty(itemSel))
+                rowsBefore = await page.Locator(itemSel).CountAsync();
+        }
+        catch (PlaywrightException)
+        {
+        }
 
         // Ordinary `<a rel="next">` / `link[rel=next]` list controls.
         foreach (var sel in new[]
@@ -1186,8 +1195,8 @@ public sealed class CrawlEngine
         }
 
         // URL-first: match a standard query page/offset (page, p, pageindex, offset, …)
-        // and move next one step.
-        if (TryIncrementPageQuery(beforeUrl, out var pageUrl))
+        // and move next one step (an offset by the rows this page showed).
+        if (TryIncrementPageQuery(beforeUrl, rowsBefore, out var pageUrl))
         {
             try
             {
@@ -1378,9 +1387,10 @@ public sealed class CrawlEngine
         TimeSpan.FromSeconds(1));
 
     /// <summary>
-    /// Increment a numeric next-page query parameter (`?page=`, `&amp;p=`, `offset=`, `pageIndex=` …).
+    /// Increment a numeric next-page query parameter (`?page=`, `&amp;p=`, `offset=`, `pageIndex=` …);
+    /// `offset=` counts rows, so it moves on by <paramref name="rowsOnPage"/>.
     /// </summary>
-    private static bool TryIncrementPageQuery(string url, out string? nextUrl)
+    private static bool TryIncrementPageQuery(string url, int rowsOnPage, out string? nextUrl)
     {
         nextUrl = null;
         var m = s_pageQuery.Match(url);
@@ -1388,7 +1398,8 @@ public sealed class CrawlEngine
             return false;
 
         var valueGroup = m.Groups[3];
-        var n = int.Parse(valueGroup.Value, NumberStyles.Integer, CultureInfo.InvariantCulture) + 1;
+        var step = m.Groups[2].Value.Equals("offset", StringComparison.OrdinalIgnoreCase) ? Math.Max(1, rowsOnPage) : 1;
+        var n = int.Parse(valueGroup.Value, NumberStyles.Integer, CultureInfo.InvariantCulture) + step;
         var repl = n.ToString(CultureInfo.InvariantCulture);
         nextUrl = url[..valueGroup.Index]
                   + repl

@@ -6,7 +6,7 @@ namespace VallaTec.Core;
 /// <summary>
 /// One Playwright Chromium browser for the app (relaunched when the headless mode asked for changes) and one
 /// context per site host. A new context starts from the host's storage state: the one handed in by
-/// <see cref="ImportStorageState"/>, else the one saved in <see cref="SessionStore"/>.
+/// <see cref="ImportStorageState"/> until the host's session is saved again, else the one saved in <see cref="SessionStore"/>.
 /// </summary>
 public sealed class PlaywrightHost : IAsyncDisposable
 {
@@ -81,6 +81,8 @@ public sealed class PlaywrightHost : IAsyncDisposable
     {
         var state = await ctx.StorageStateAsync().ConfigureAwait(false);
         _sessions.Save(host, state);
+        lock (_contexts)
+            _importedStates.Remove(host);
     }
 
     /// <summary>The host's next context starts from this storage state (e.g. the manual window's WebView2 login).</summary>

@@ -49,7 +49,7 @@ public sealed class SelectorValidator
             {
             }
         }
-        var majority = hits >= (rules.Fields.Count + 1) / 2;
+        var majority = hits > rules.Fields.Count / 2;
         return new ValidationResult(count, true, majority);
     }
 
