@@ -124,6 +124,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<PreviewRow> FullResults { get; } = new();
     private AnalyzeResponse? _rules;
     private string? _lastHost;
+    private IPage? _siteLoginPage;
     private CancellationTokenSource? _crawlCts;
     private readonly HashSet<string> _siteLoginAcknowledgedHosts = new(StringComparer.OrdinalIgnoreCase);
     private readonly CancellationTokenSource _shutdownCoopCts = new();
@@ -478,6 +479,17 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task CloseAnalyzePageIfDoneAsync(IPage? page)
     {
+        // 로그인 대기로 열어 둔 이전 페이지는 다음 분석이 끝날 때 닫아요.
+        var earlierLoginPage = _siteLoginPage;
+        _siteLoginPage = AwaitingSiteLogin ? page : null;
+        if (earlierLoginPage is not null && earlierLoginPage != page)
+        {
+            try { await earlierLoginPage.CloseAsync().ConfigureAwait(true); }
+            catch (Exception)
+            {
+            }
+        }
+
         if (page is null || AwaitingSiteLogin)
             return;
 

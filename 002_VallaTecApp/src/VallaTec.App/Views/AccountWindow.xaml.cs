@@ -346,7 +346,7 @@ public partial class AccountWindow : Window
 
         // nginx / CDN 502·503 HTML
         if (body.Contains("Internal Server Error", StringComparison.OrdinalIgnoreCase)
-            || body.Contains("500", StringComparison.OrdinalIgnoreCase))
+            || body.StartsWith("500", StringComparison.OrdinalIgnoreCase))
         {
             return "서버에서 일시적인 문제가 발생했어요. 잠시 후 다시 시도해 주세요.";
         }

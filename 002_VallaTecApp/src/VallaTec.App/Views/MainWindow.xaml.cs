@@ -121,7 +121,8 @@ public partial class MainWindow : Window
     private static string BindingPathForDictionaryValue(string columnName)
     {
         // XAML path= 값 안에는 작은따옴표를 쓰지 않습니다(로드 시 XamlParseException).
-        string esc = columnName.Replace("]", "]]", StringComparison.Ordinal);
+        // 인덱서 안의 ^ , ( ) ] 는 ^로 이스케이프합니다.
+        string esc = System.Text.RegularExpressions.Regex.Replace(columnName, @"[\^,()\]]", "^$0");
         return "Values[" + esc + "]";
     }
 

@@ -95,7 +95,7 @@ public partial class ManualBrowserWindow : Window
             await DispatchDevToolsClickAtAsync(x, y, token).ConfigureAwait(true);
             return true;
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
@@ -131,12 +131,17 @@ public partial class ManualBrowserWindow : Window
             pressParams)
             .ConfigureAwait(true);
 
-        await Task.Delay(80, token).ConfigureAwait(true);
-
-        await Browser.CoreWebView2.CallDevToolsProtocolMethodAsync(
-            "Input.dispatchMouseEvent",
-            releaseParams)
-            .ConfigureAwait(true);
+        try
+        {
+            await Task.Delay(80, token).ConfigureAwait(true);
+        }
+        finally
+        {
+            await Browser.CoreWebView2.CallDevToolsProtocolMethodAsync(
+                "Input.dispatchMouseEvent",
+                releaseParams)
+                .ConfigureAwait(true);
+        }
     }
 
     private async Task<bool> WaitForPaginationAdvanceAsync(
@@ -347,7 +352,9 @@ public partial class ManualBrowserWindow : Window
 
         try
         {
+            using var navWait = WaitForTopFrameNavigation();
             Browser.CoreWebView2.Navigate(navTarget);
+            await Task.WhenAny(navWait.Completion, Task.Delay(15000, token)).ConfigureAwait(true);
             await EnsureItemsAvailableAsync(12000, token).ConfigureAwait(true);
             await RestoreListPageAfterDetailAsync(listPage, token).ConfigureAwait(true);
         }
@@ -816,6 +823,9 @@ public partial class ManualBrowserWindow : Window
         }
         catch
         {
+            ManualAiStatusText.Visibility = Visibility.Visible;
+            ManualAiStatusText.Text = "이 주소는 열 수 없어요. 주소를 다시 확인해 주세요.";
+            return;
         }
 
         _listPageUrl = startTarget;

@@ -23,6 +23,11 @@ public partial class ManualBrowserWindow : Window
         }
 
         LiveFieldValidation validation = await FilterFieldsAgainstLiveDomAsync(itemSel, fields).ConfigureAwait(true);
+        if (version != _itemPickVersion)
+        {
+            return;
+        }
+
         List<FieldRule> liveFields = validation.Fields;
         int paintedCount = validation.PaintedCount;
         if (liveFields.Count == 0)
@@ -41,6 +46,10 @@ public partial class ManualBrowserWindow : Window
         if (!string.IsNullOrEmpty(detailLinkSelector))
         {
             detailLinkSelector = await ValidateDetailLinkInBrowserAsync(itemSel, detailLinkSelector).ConfigureAwait(true);
+            if (version != _itemPickVersion)
+            {
+                return;
+            }
         }
 
         string payload = JsonSerializer.Serialize(new

@@ -353,7 +353,9 @@ namespace VallaTec.App.Views
                         var path = uriC.AbsolutePath;
                         var oldSeg = segC[i];
                         var marker = "/" + oldSeg;
-                        var idx = path.IndexOf(marker, StringComparison.Ordinal);
+                        var idx = -1;
+                        for (var k = 0; k <= i; k++)
+                            idx = path.IndexOf("/" + segC[k], idx + 1, StringComparison.Ordinal);
                         if (idx < 0) continue;
                         var newPath = path.Substring(0, idx + 1) + "{page}" + path.Substring(idx + marker.Length);
                         return uriC.GetLeftPart(UriPartial.Authority) + newPath + uriC.Query + uriC.Fragment;

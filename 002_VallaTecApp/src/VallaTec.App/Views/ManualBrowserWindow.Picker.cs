@@ -55,6 +55,7 @@ public partial class ManualBrowserWindow : Window
             // Picker 안의 waitForQuietDom은 promise를 return하므로 await 가능
             string script = $"(async function(){{ try {{ if (window.__ECPicker && window.__ECPicker.waitForQuietDom) return await window.__ECPicker.waitForQuietDom({quietMs}, {timeoutMs}); return false; }} catch(e) {{ return false; }} }})()";
             await Task.WhenAny(ExecuteOnFrameAsync(frame, script), Task.Delay(timeoutMs + 500, token)).ConfigureAwait(true);
+            token.ThrowIfCancellationRequested();
         }
         catch (OperationCanceledException)
         {

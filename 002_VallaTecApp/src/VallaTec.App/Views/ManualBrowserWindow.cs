@@ -353,7 +353,7 @@ public partial class ManualBrowserWindow : Window
     void ShowInitialGuidance()
     {
         var notes = new List<string>();
-        if (_siteNeedsLogin && !_hasLoginGate)
+        if (_siteNeedsLogin)
         {
             notes.Add(
                 "로그인·CAPTCHA·OAuth·2FA가 필요하면 위 브라우저 창에서 직접 처리해 주세요. " +
